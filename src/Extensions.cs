@@ -1,0 +1,20 @@
+using InstalacaoUtil.Model;
+using Microsoft.Deployment.WindowsInstaller;
+using System;
+using System.Data.SqlClient;
+using System.Net.Http;
+
+namespace InstalacaoUtil
+{
+    public static class Extensions
+    {
+        /// <summary>
+        /// Turns backslashes into forward slashes, e.g. "C:\App\MySQL8" becomes "C:/App/MySQL8". A
+        /// null path throws.
+        /// </summary>
+        public static string ReversePath(this string path)
+        {
+            return path.Replace("\\", "/");
+        }
+    }
+}
