@@ -66,7 +66,7 @@ namespace InstalacaoUtil
                 session.Log("Efetuando configuração regra firewall");
 
                 var porta = session["prop_db_port"];
-                var mysqlExecutable = Path.Combine(session["APPDIR"], "MySQL8", "mysqld.exe");
+                var mysqlExecutable = Path.Combine(session["APPDIR"], "MySQL8", "bin", "mysqld.exe");
 
                 if (string.IsNullOrEmpty(porta))
                     throw new Exception("A porta não foi informada.");
@@ -75,7 +75,7 @@ namespace InstalacaoUtil
                 if (!porta.All(char.IsDigit))
                     throw new Exception("A porta informada é inválida.");
 
-                if (File.Exists(mysqlExecutable))
+                if (!File.Exists(mysqlExecutable))
                     throw new Exception("Arquivo mysqld.exe não encontrado no diretório: " + mysqlExecutable);
 
                 //Adiciona serviço mysql na regra do firewall

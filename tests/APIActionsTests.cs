@@ -135,10 +135,7 @@ namespace InstalacaoUtil.Tests
         [Fact]
         public void SalvarDadosInstalacao_BuscarDadosInstalacao_DevolvemOsDadosSalvos()
         {
-            var antes = Directory.GetCurrentDirectory();
-            var console = Console.Out;
-            Directory.SetCurrentDirectory(dir);
-            try
+            NaPasta(() =>
             {
                 // No saved file: nothing changes.
                 var semArquivo = Sessao("prop_api_server", "mantido");
@@ -146,10 +143,17 @@ namespace InstalacaoUtil.Tests
                 Assert.Equal("mantido", semArquivo["prop_api_server"]);
 
                 // The action never creates its folder: it fails, having logged its file first.
+                var console = Console.Out;
                 var log = new StringWriter();
                 Console.SetOut(log);
-                Assert.Equal(ActionResult.Failure, APIActions.SalvarDadosInstalacao(new Session()));
-                Console.SetOut(console);
+                try
+                {
+                    Assert.Equal(ActionResult.Failure, APIActions.SalvarDadosInstalacao(new Session()));
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
                 Directory.CreateDirectory(Path.GetDirectoryName(log.ToString().Split('\n')[0].Trim()));
 
                 var nomes = new[] { "prop_api_https", "prop_api_port", "prop_api_server", "prop_db_database",
@@ -163,12 +167,7 @@ namespace InstalacaoUtil.Tests
                 Assert.Equal(ActionResult.Success, APIActions.BuscarDadosInstalacao(busca));
                 foreach (var nome in nomes)
                     Assert.Equal("valor de " + nome, busca[nome]);
-            }
-            finally
-            {
-                Console.SetOut(console);
-                Directory.SetCurrentDirectory(antes);
-            }
+            });
         }
     }
 }

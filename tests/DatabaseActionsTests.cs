@@ -38,5 +38,36 @@ namespace InstalacaoUtil.Tests
             Assert.Equal(ActionResult.Failure, DatabaseActions.ConfigurarMySQLINI(semPorta));
             Assert.Equal("A porta não foi informada.", semPorta["DLL_RESULT_CONFIG_MYSQL_INI_MESSAGE"]);
         }
+
+        [Fact]
+        public void AdicionarRegraFirewall_RegistraRegraDoMysqld()
+        {
+            var mysqld = Path.Combine(dir, "MySQL8", "bin", "mysqld.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(mysqld));
+            File.WriteAllText(mysqld, "");
+            var session = Sessao("APPDIR", dir, "prop_db_port", "3307");
+
+            NaPasta(() => Assert.Equal(ActionResult.Success, DatabaseActions.AdicionarRegraFirewall(session)));
+
+            var regra = File.ReadAllText(Path.Combine(dir, "firewall-rules.txt"));
+            Assert.Contains("program=" + mysqld + " ", regra);
+            Assert.Contains("localport=3307", regra);
+        }
+
+        [Fact]
+        public void AdicionarRegraFirewall_Falhas()
+        {
+            NaPasta(() =>
+            {
+                var portaInvalida = Sessao("APPDIR", dir, "prop_db_port", "33a7");
+                Assert.Equal(ActionResult.Failure, DatabaseActions.AdicionarRegraFirewall(portaInvalida));
+                Assert.Equal("A porta informada é inválida.", portaInvalida["DLL_RESULT_CONFIG_FIREWALL_MESSAGE"]);
+
+                var semMysqld = Sessao("APPDIR", dir, "prop_db_port", "3307");
+                Assert.Equal(ActionResult.Failure, DatabaseActions.AdicionarRegraFirewall(semMysqld));
+                Assert.Contains("Arquivo mysqld.exe não encontrado", semMysqld["DLL_RESULT_CONFIG_FIREWALL_MESSAGE"]);
+            });
+            Assert.False(File.Exists(Path.Combine(dir, "firewall-rules.txt")));
+        }
     }
 }

@@ -14,6 +14,7 @@ namespace InstalacaoUtil.Tests
     public abstract class TesteComPasta : IDisposable
     {
         protected readonly string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        protected static readonly string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
 
         protected TesteComPasta()
         {
@@ -23,6 +24,26 @@ namespace InstalacaoUtil.Tests
         public virtual void Dispose()
         {
             Directory.Delete(dir, true);
+        }
+
+        /// <summary>
+        /// Runs the action with the temporary folder as the current directory and stubs/ first on PATH.
+        /// </summary>
+        protected void NaPasta(Action acao)
+        {
+            var antes = Directory.GetCurrentDirectory();
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Directory.SetCurrentDirectory(dir);
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
+            try
+            {
+                acao();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.SetCurrentDirectory(antes);
+            }
         }
 
         protected static Session Sessao(params string[] pares)
