@@ -4,7 +4,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -17,11 +16,7 @@ namespace InstalacaoUtil.Tests
         /// </summary>
         private static HttpListener Api(int status, out string port)
         {
-            var livre = new TcpListener(IPAddress.Loopback, 0);
-            livre.Start();
-            port = ((IPEndPoint)livre.LocalEndpoint).Port.ToString();
-            livre.Stop();
-
+            port = PortaLivre();
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();

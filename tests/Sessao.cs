@@ -1,6 +1,8 @@
 using Microsoft.Deployment.WindowsInstaller;
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 // Several tests change the current directory, PATH or the console: none runs beside another.
@@ -44,6 +46,15 @@ namespace InstalacaoUtil.Tests
                 Environment.SetEnvironmentVariable("PATH", path);
                 Directory.SetCurrentDirectory(antes);
             }
+        }
+
+        protected static string PortaLivre()
+        {
+            var livre = new TcpListener(IPAddress.Loopback, 0);
+            livre.Start();
+            var port = ((IPEndPoint)livre.LocalEndpoint).Port.ToString();
+            livre.Stop();
+            return port;
         }
 
         protected static Session Sessao(params string[] pares)
