@@ -51,10 +51,11 @@ static int find(const char *text, const char *section, const char *key, struct f
     while (*b) {
         const char *e = strchr(b, '\n');
         const char *next = e ? e + 1 : b + strlen(b);
-        const char *tb = b, *te = e ? e : next, *eq;
+        const char *tb = b, *te = e ? e : next, *eq, *close;
         trim(&tb, &te);
-        if (tb < te && *tb == '[' && memchr(tb, ']', te - tb)) {
-            const char *nb = tb + 1, *ne = memchr(tb, ']', te - tb);
+        close = tb < te && *tb == '[' ? memchr(tb, ']', te - tb) : NULL;
+        if (close) {
+            const char *nb = tb + 1, *ne = close;
             if (seen)
                 return 1;
             trim(&nb, &ne);
