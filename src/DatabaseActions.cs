@@ -200,6 +200,11 @@ namespace InstalacaoUtil
                 session.Log(iniPath);
                 session.Log(serviceName);
 
+                // An existing Uploads folder is taken as a previous installation and stops the
+                // install before the service is registered.
+                if (Directory.Exists(uploadsDir))
+                    throw new Exception("Diretório do MySQL já criado. Verifique a pasta, e se necessário exclua antes de continuar com a instalação.");
+
                 session.Log("Instalando serviço MySQL8");
 
                 // The registered service reads its settings from this my.ini, so port, basedir and
@@ -210,12 +215,7 @@ namespace InstalacaoUtil
 
                 session.Log("Inicializando diretório de dados");
 
-                // An existing Uploads folder is taken as a previous installation and stops the
-                // install. By this point the service is already registered.
-                if (!Directory.Exists(uploadsDir))
-                    Directory.CreateDirectory(uploadsDir);
-                else
-                    throw new Exception("Diretório do MySQL já criado. Verifique a pasta, e se necessário exclua antes de continuar com a instalação.");
+                Directory.CreateDirectory(uploadsDir);
 
                 // --initialize-insecure creates the data directory with a root account that has no
                 // password. That is why the mysql call below logs in as root without -p.

@@ -118,6 +118,10 @@ namespace InstalacaoUtil.Tests
             NaPasta(() =>
             {
                 Assert.Equal(ActionResult.Success, DatabaseActions.ConfigurarMySQLINI(Instalacao("true")));
+                var uploads = Path.Combine(dir, "MySQL8", "Uploads");
+                Directory.CreateDirectory(uploads);
+                Assert.Equal(ActionResult.Failure, DatabaseActions.InstallMySQL(Instalacao("true")));
+                Directory.Delete(uploads);
                 Assert.Equal(ActionResult.Success, DatabaseActions.InstallMySQL(Instalacao("true")));
 
                 var conexao = Sessao("prop_db_server", "127.0.0.1", "prop_db_port", port);
