@@ -90,16 +90,17 @@ namespace InstalacaoUtil
                     UseShellExecute = false
                 };
 
-                var proc = Process.Start(psi);
+                using (var proc = Process.Start(psi))
+                {
+                    proc.WaitForExit();
 
-                proc.WaitForExit();
+                    var retorno = proc.StandardOutput.ReadToEnd().ToString();
 
-                var retorno = proc.StandardOutput.ReadToEnd().ToString();
-
-                // netsh prints "Ok." when the rule is added, so any other leading text is treated
-                // as failure.
-                if (retorno.Substring(0, 2) != "Ok")
-                    throw new Exception("Erro ao adicionar regra ao firewall.\nCódigo: " + retorno);
+                    // netsh prints "Ok." when the rule is added, so any other leading text is treated
+                    // as failure.
+                    if (retorno.Substring(0, 2) != "Ok")
+                        throw new Exception("Erro ao adicionar regra ao firewall.\nCódigo: " + retorno);
+                }
 
                 return ActionResult.Success;
             }
@@ -255,27 +256,35 @@ namespace InstalacaoUtil
 
         /// <summary>
         /// When shellExecute is true, the process runs hidden without the shell and its streams are
-        /// redirected. When false, the StartInfo defaults apply. ExitCode is only available after
-        /// the process has exited, and every caller here waits.
+        /// redirected and drained, so a process that writes much output does not block on a full
+        /// pipe. When false, the StartInfo defaults apply. ExitCode is only available after the
+        /// process has exited, and every caller here waits.
         /// </summary>
         private static int ExecutarProcesso(string arquivo, string parametros, bool shellExecute, bool aguardarRetorno = true)
         {
-            var process = new Process();
-            process.StartInfo.FileName = arquivo;
-            process.StartInfo.Arguments = parametros;
-            if (shellExecute)
+            using (var process = new Process())
             {
-                process.StartInfo.UseShellExecute = false;
-                process.StartInfo.RedirectStandardError = true;
-                process.StartInfo.RedirectStandardInput = true;
-                process.StartInfo.RedirectStandardOutput = true;
-                process.StartInfo.CreateNoWindow = true;
-                process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                process.StartInfo.FileName = arquivo;
+                process.StartInfo.Arguments = parametros;
+                if (shellExecute)
+                {
+                    process.StartInfo.UseShellExecute = false;
+                    process.StartInfo.RedirectStandardError = true;
+                    process.StartInfo.RedirectStandardInput = true;
+                    process.StartInfo.RedirectStandardOutput = true;
+                    process.StartInfo.CreateNoWindow = true;
+                    process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                }
+                process.Start();
+                if (shellExecute)
+                {
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
+                }
+                if (aguardarRetorno)
+                    process.WaitForExit();
+                return process.ExitCode;
             }
-            process.Start();
-            if (aguardarRetorno)
-                process.WaitForExit();
-            return process.ExitCode;
         }
     }
 }
