@@ -255,18 +255,18 @@ namespace InstalacaoUtil
         }
 
         /// <summary>
-        /// When shellExecute is true, the process runs hidden without the shell and its streams are
+        /// When oculto is true, the process runs hidden without the shell and its streams are
         /// redirected and drained, so a process that writes much output does not block on a full
         /// pipe. When false, the StartInfo defaults apply. ExitCode is only available after the
         /// process has exited, and every caller here waits.
         /// </summary>
-        private static int ExecutarProcesso(string arquivo, string parametros, bool shellExecute, bool aguardarRetorno = true)
+        private static int ExecutarProcesso(string arquivo, string parametros, bool oculto, bool aguardarRetorno = true)
         {
             using (var process = new Process())
             {
                 process.StartInfo.FileName = arquivo;
                 process.StartInfo.Arguments = parametros;
-                if (shellExecute)
+                if (oculto)
                 {
                     process.StartInfo.UseShellExecute = false;
                     process.StartInfo.RedirectStandardError = true;
@@ -276,7 +276,7 @@ namespace InstalacaoUtil
                     process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 }
                 process.Start();
-                if (shellExecute)
+                if (oculto)
                 {
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
