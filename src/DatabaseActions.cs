@@ -53,7 +53,7 @@ namespace InstalacaoUtil
                 // falls back to the fixed text.
                 var errorMsg = ex.InnerException != null ? ex.InnerException.Message : ex.Message;
                 errorMsg = string.IsNullOrEmpty(errorMsg) ? "Ocorreu um erro inesperado ao realizar o teste de conexão com o banco de dados" : errorMsg;
-                session[$"DLL_RESULT_TESTEDB_MESSAGE"] = errorMsg;
+                session["DLL_RESULT_TESTEDB_MESSAGE"] = errorMsg;
                 return ActionResult.Failure;
             }
         }
@@ -82,7 +82,7 @@ namespace InstalacaoUtil
                 ProcessStartInfo psi = new ProcessStartInfo
                 {
                     FileName = "netsh",
-                    Arguments = $"advfirewall firewall add rule name=\"{"Gestor_MySQL8"}\" dir=in action=allow protocol=TCP program=\"{mysqlExecutable}\" enable=yes localport={porta}",
+                    Arguments = $"advfirewall firewall add rule name=\"Gestor_MySQL8\" dir=in action=allow protocol=TCP program=\"{mysqlExecutable}\" enable=yes localport={porta}",
                     WindowStyle = ProcessWindowStyle.Hidden,
                     CreateNoWindow = true,
                     RedirectStandardOutput = true,
@@ -94,7 +94,7 @@ namespace InstalacaoUtil
                 {
                     proc.WaitForExit();
 
-                    var retorno = proc.StandardOutput.ReadToEnd().ToString();
+                    var retorno = proc.StandardOutput.ReadToEnd();
 
                     // netsh prints "Ok." when the rule is added, so any other leading text is treated
                     // as failure.
@@ -143,8 +143,8 @@ namespace InstalacaoUtil
                 {
                     ArquivoINI arquivo = new ArquivoINI(iniPath);
 
-                    arquivo.Gravar("client", "port", porta.ToString());
-                    arquivo.Gravar("mysqld", "port", porta.ToString());
+                    arquivo.Gravar("client", "port", porta);
+                    arquivo.Gravar("mysqld", "port", porta);
                     // Quoting keeps a path with spaces as a single value.
                     arquivo.Gravar("mysqld", "basedir", $"\"{mysqlBasePath.ReversePath()}\"");
                     arquivo.Gravar("mysqld", "datadir", $"\"{dataDir}\"");
@@ -169,11 +169,9 @@ namespace InstalacaoUtil
             {
                 session.Log("Iniciando instalação do MySQL");
 
-                var installDir = session["APPDIR"];
                 var serviceName = session["SERVICE_NAME_MYSQL"];
                 var installMySQLFromProperty = session["prop_instal_mysql"];
                 session.Log("Instalar mysql: " + installMySQLFromProperty);
-                var instalarMySQLProp = session["prop_instal_mysql"];
                 var instalarMySQL = false;
                 // Anything but "true" or "false" (case ignored) parses as false. In that case
                 // installation is skipped and the action still succeeds.
@@ -183,8 +181,8 @@ namespace InstalacaoUtil
 
                 var porta = session["prop_db_port"];
 
-                var installDirFullPath = session["APPDIR"];
-                var mysqlBasePath = Path.Combine(installDirFullPath, "MySQL8");
+                var installDir = session["APPDIR"];
+                var mysqlBasePath = Path.Combine(installDir, "MySQL8");
                 var dataDir = Path.Combine(mysqlBasePath, "data").ReversePath();
                 var uploadsDir = Path.Combine(mysqlBasePath, "Uploads").ReversePath();
                 var mysqld = Path.Combine(mysqlBasePath, "bin", "mysqld.exe");
@@ -192,7 +190,7 @@ namespace InstalacaoUtil
                 var iniPath = Path.Combine(mysqlBasePath, "my.ini");
 
                 session.Log(porta);
-                session.Log(installDirFullPath);
+                session.Log(installDir);
                 session.Log(mysqlBasePath);
                 session.Log(dataDir);
                 session.Log(uploadsDir);
