@@ -196,11 +196,11 @@ namespace InstalacaoUtil
                     collection = new DadosConexaoDtoCollection();
                     collection.Add(dconexao);
 
-                    string _file_c = System.IO.Path.GetDirectoryName(_file);
+                    string _dir = System.IO.Path.GetDirectoryName(_file);
 
-                    if (!Directory.Exists(_file_c))
+                    if (!Directory.Exists(_dir))
                     {
-                        Directory.CreateDirectory(_file_c);
+                        Directory.CreateDirectory(_dir);
                     }
 
                     XmlSerializer serializer = new XmlSerializer(collection.GetType());
@@ -277,8 +277,8 @@ namespace InstalacaoUtil
                     // raw property string; a non-numeric port fails at this point.
                     dynObjDB["Hosts"]["default"]["Port"] = Int32.Parse(session["prop_db_port"]);
 
-                    var new_jsonfilee = JsonConvert.SerializeObject(dynObjDB, Newtonsoft.Json.Formatting.Indented);
-                    File.WriteAllText(file_database, new_jsonfilee);
+                    var newJsonResultDB = JsonConvert.SerializeObject(dynObjDB, Newtonsoft.Json.Formatting.Indented);
+                    File.WriteAllText(file_database, newJsonResultDB);
                 }
 
                 return ActionResult.Success;
