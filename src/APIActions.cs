@@ -1,14 +1,11 @@
 using Microsoft.Deployment.WindowsInstaller;
 using InstalacaoUtil.Model;
-using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Xml.Serialization;
-using System.Xml;
 
 namespace InstalacaoUtil
 {

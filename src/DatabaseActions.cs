@@ -1,7 +1,6 @@
 using Microsoft.Deployment.WindowsInstaller;
 using MySql.Data.MySqlClient;
 using System;
-using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;

@@ -1,9 +1,3 @@
-using InstalacaoUtil.Model;
-using Microsoft.Deployment.WindowsInstaller;
-using System;
-using System.Data.SqlClient;
-using System.Net.Http;
-
 namespace InstalacaoUtil
 {
     public static class Extensions
